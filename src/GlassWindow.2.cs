@@ -345,11 +345,6 @@ internal partial class GlassWindow : Window {
     return e;
   }
 
-  Border card;
-  Grid layers;
-  Ellipse blobA;
-  Ellipse blobB;
-  Rectangle sheen;
   void BuildChrome() {
     card = new Border();
     card.BorderThickness = new Thickness(1);
@@ -450,7 +445,6 @@ internal partial class GlassWindow : Window {
     StartBlobDrift();
   }
 
-  DateTime blobLast;
   void StartBlobDrift() {
     if (blobTimer == null) {
       blobTimer = new DispatcherTimer();

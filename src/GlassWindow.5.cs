@@ -297,9 +297,10 @@ internal partial class GlassWindow : Window { private static bool LooksLikeZip(s
   }
   // refresh settings panel content in-place without full window reopen
   private void RefreshPanelInPlace(){
-    // Only rebuilds when settings are open. suppressStagger stops the entry animation from
+    // Only rebuilds when the widget's own settings are open; the app window rebuilds its settings
+    // page itself (AppApplyPersonalization). suppressStagger stops the entry animation from
     // replaying during the rebuild.
-    if(!settingsOpen) return; suppressStagger=true;
+    if(!settingsOpen||appSettingsMode) return; suppressStagger=true;
     BuildSettingsPanel(); suppressStagger=false;
     // Forces the panel visible, opaque and untransformed in case an earlier animation left it
     // partway.

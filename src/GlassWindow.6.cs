@@ -20,6 +20,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Forms = System.Windows.Forms;
+using TokenGlass;
 
 internal partial class GlassWindow : Window {
     /// <summary>

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
+using TokenGlass;
 
 internal partial class GlassWindow : Window {
     private void OnBarEnter(System.Windows.Shapes.Rectangle bar, HourBucket b) {

@@ -13,6 +13,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using System.Security.Cryptography;
+using TokenGlass;
 
 // =====================================================================
 // 小组件窗口
@@ -44,12 +45,12 @@ partial class GlassWindow : Window {
             ApplyLayout();
             RestoreGeomFor(IsBar());
             if (wasBar) RestoreBarGeom();
-            RefreshTokenBar();
+            Rebuild();
             // 切到 Token 用量时清除默认聚焦/悬浮，避免经济来源意外高亮。
             clearTokenFocus = true;
             // 延迟首帧，避免和日期分段的悬浮态同时更新触发跨线程 Actions
             panelAnimPending = true;
-            ReRenderPanel();
+            RefreshSettingsPanel();
             // The flag is cleared straight after ReRenderPanel, so only that single render sees
             // it. The queued refresh then runs with animation allowed again.
             panelAnimPending = false; QueuePanelRefresh();
@@ -69,8 +70,8 @@ partial class GlassWindow : Window {
             cfg.density = densKeys[i]; SaveConfigDebounced();
             // Only the floating form is re-laid out on a density change.
             if (!IsBar() && !IsTaskbarWidget()) ApplyLayout();
-            if (settingsOpen) RerenderPanelMetrics();
-            if (refreshPanelMetrics) ReRenderPanel();
+            if (settingsOpen) QueuePanelRefresh();
+            if (refreshPanelMetrics) RefreshSettingsPanel();
         }, false);
         AddBlock(bodies, Field(T("密度", "Density"), densSeg));
         AddAppSettingsSection(bodies, T("显示与数据", "Display & data"), T("主题、币种、周期和语言。", "Theme, currency, reporting period and language."));
@@ -163,12 +164,12 @@ partial class GlassWindow : Window {
         string[] wmKeys = { "rolling", "monday" };
         int week = cfg.weekMode == "monday" ? 1 : 0;
         SegmentedControl weekSeg = new SegmentedControl(new[] { T("最近7天", "Last 7 days"), T("自然周", "Calendar week") }, week, brushPrimary, brushSecondary, delegate(int i) {
-            cfg.weekMode = wmKeys[i]; SaveConfigDebounced(); RefreshData();
+            cfg.weekMode = wmKeys[i]; SaveConfigDebounced(); RefreshNow();
         }, false);
         AddBlock(bodies, Field(T("周范围", "Week window"), weekSeg));
         string[] langKeys = { "zh", "en" };
         int langIndex = cfg.lang == "en" ? 1 : 0;
-        SegmentedControl langSeg = new SegmentedControl(new[] { "中文", "English" }, langIndex, brushPrimary, brushSecondary, delegate(int i) { cfg.lang = langKeys[i]; SaveConfigDebounced(); ReRenderPanel(); if (!IsBar() && !IsTaskbarWidget()) ApplyLayout(); RefreshTokenBar(); if (tkPanelMode) { ReRenderPanel(); if (!IsBar() && !IsTaskbarWidget()) ApplyLayout(); } }, false);
+        SegmentedControl langSeg = new SegmentedControl(new[] { "中文", "English" }, langIndex, brushPrimary, brushSecondary, delegate(int i) { cfg.lang = langKeys[i]; SaveConfigDebounced(); RefreshSettingsPanel(); if (!IsBar() && !IsTaskbarWidget()) ApplyLayout(); Rebuild(); if (tkPanelMode) { RefreshSettingsPanel(); if (!IsBar() && !IsTaskbarWidget()) ApplyLayout(); } }, false);
         AddBlock(bodies, Field(T("语言", "Language"), langSeg));
         AddAppSettingsSection(bodies, T("动画与性能", "Motion & performance"), T("调整动画节奏、刷新速度与资源占用。", "Tune motion, refresh rate and resource use."));
         string[] spdKeys = { "calm", "normal", "fast" };
@@ -239,7 +240,7 @@ partial class GlassWindow : Window {
             cfg.warnBalanceAmount = (int)Math.Round(slWarn.Value);
             wbVal.Text = MoneyText(cfg.displayCurrency == "original" ? balanceCur : cfg.displayCurrency, cfg.warnBalanceAmount);
             SaveConfigDebounced();
-            Render();
+            UpdateCurrentBalance();
         };
         AddBlock(bodies, SliderField(T("提醒阈值", "Warn below"), slWarn, wbVal));
         AddAppSettingsSection(bodies, T("API 服务商", "API providers"), T("管理服务商密钥、接口和当前数据来源。", "Manage provider keys, endpoints and the active data source."));
@@ -268,19 +269,19 @@ partial class GlassWindow : Window {
                 tile.Background = new SolidColorBrush(eHere ? Color.FromArgb(64, 255, 255, 255) : Color.FromArgb(24, 255, 255, 255));
                 tile.BorderBrush = new SolidColorBrush(eHere ? Color.FromArgb(92, 255, 255, 255) : Color.FromArgb(26, 255, 255, 255));
                 tile.Child = TB(cfg.providers[i].name, 12.5, eHere ? brushPrimary : brushSecondary);
-                tile.MouseLeftButtonUp += delegate { editProviderIdx = idx; ReRenderPanel(); if (!IsBar() && !IsTaskbarWidget()) ApplyLayout(); };
+                tile.MouseLeftButtonUp += delegate { editProviderIdx = idx; RefreshSettingsPanel(); if (!IsBar() && !IsTaskbarWidget()) ApplyLayout(); };
                 tiles.Children.Add(tile);
             }
             AddBlock(bodies, Field(T("服务商", "Provider"), tiles));
-            Prov ep = cfg.providers[editProviderIdx];
+            ProviderCfg ep = cfg.providers[editProviderIdx];
             bool isActive = ep.id == cfg.provider;
             // The button is disabled while this provider is already the active one.
             Button useBtn = new Button { Content = isActive ? T("当前已启用", "Currently active") : T("设为当前服务商", "Use this provider"), IsEnabled = !isActive };
             StyleSettingsActionButton(useBtn, !isActive);
             if (appSettingsMode) useBtn.HorizontalAlignment = HorizontalAlignment.Left;
             useBtn.Click += delegate {
-                cfg.provider = ep.id; SaveConfigDebounced(); RefreshTokenBar();
-                ReRenderPanel(); if (!IsBar() && !IsTaskbarWidget()) ApplyLayout(); RefreshData();
+                cfg.provider = ep.id; ActivateProviderSpend(); SaveConfigDebounced(); Rebuild();
+                RefreshSettingsPanel(); if (!IsBar() && !IsTaskbarWidget()) ApplyLayout(); RefreshNow();
             };
             AddBlock(bodies, useBtn);
             // BillingApi kinds get the admin-key note, OpenRouter gets the management-key note,
@@ -314,8 +315,8 @@ partial class GlassWindow : Window {
                     double.TryParse(budgetBox.Text.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture, out value);
                     ep.monthlyBudgetUsd = value > 0 ? value : 0;
                     SaveConfigDebounced();
-                    LoadUsageReportAsync();
-                    ReRenderAppPage();
+                    BeginAllBillingReports();
+                    UpdateAppWindow();
                 };
                 budgetBox.LostKeyboardFocus += delegate { saveBudget(); };
                 // Enter does not save by itself. Moving focus to the window raises
@@ -342,8 +343,8 @@ partial class GlassWindow : Window {
             Grid.SetColumn(keyBox, 0); Grid.SetColumn(saveBtn, 1);
             keyRow.Children.Add(keyBox); keyRow.Children.Add(saveBtn);
             saveBtn.Click += delegate {
-                SaveKey();
-                RefreshData();
+                SaveKey(ep, keyBox.Password);
+                RefreshNow();
             };
             AddBlock(bodies, Field(ep.name + " API Key", keyRow));
             tEditBal = TB(BillingApi.Supports(ep.kind) ? (ep.id == cfg.provider ? ReportStatus() : T("设为当前服务商后查询组织账单", "Activate to query organization billing")) : T("余额 ", "Balance ") + RowBalText(ep), 12.5, brushSecondary);
@@ -535,4 +536,33 @@ partial class GlassWindow : Window {
         for (int j = 0; j < bodies.Count; j++) Stagger(bodies[j], j);
         }
     }
+
+    void ResetTimer() {
+        // The same 5-second floor as the constructor; restarting applies the interval at once.
+        refreshTimer.Interval = TimeSpan.FromSeconds(Math.Max(5, cfg.refreshSec));
+        refreshTimer.Stop(); refreshTimer.Start();
+    }
+
+    /// <summary>
+    /// Stores the key, drops the provider's cached reports and balance so the next fetch uses it,
+    /// and saves (WriteCredential encrypts it). cfg.key mirrors the deepseek key as in EnsureProviders.
+    /// </summary>
+    void SaveKey(ProviderCfg provider, string key) {
+        provider.key = key.Trim();
+        ProviderCfg ds = ProviderById("deepseek");
+        if (ds != null) cfg.key = ds.key;
+        InvalidateReports(provider.id);
+        bals.Remove(provider.id);
+        SaveConfig();
+        BeginFetch(provider);
+    }
+
+    // Each form keeps its own place: the floating widget in widgetX/widgetY, the bar in barX/barY.
+    void RememberGeom(bool bar) { if (bar) RememberBarGeom(); else if (cfg.form == "widget") { cfg.widgetX = Left; cfg.widgetY = Top; } }
+    void RememberBarGeom() { cfg.barX = Left; cfg.barY = Top; }
+    void RestoreGeomFor(bool bar) {
+        if (bar) RestoreBarGeom();
+        else if (cfg.form == "widget" && cfg.widgetX >= 0 && cfg.widgetY >= 0) { Left = cfg.widgetX; Top = cfg.widgetY; ClampToWorkArea(); }
+    }
+    void RestoreBarGeom() { if (cfg.barX >= 0 && cfg.barY >= 0) { Left = cfg.barX; Top = cfg.barY; ClampToWorkArea(); } }
 }

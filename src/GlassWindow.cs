@@ -13,6 +13,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
+using TokenGlass;
 
 internal partial class GlassWindow : Window
 {
@@ -70,10 +71,10 @@ internal partial class GlassWindow : Window
     /// Per non-OpenClaw provider report cache. A slot is the provider id plus the period,
     /// week mode and local calendar day. A report older than a minute is fetched again.
     /// </summary>
-    private Dictionary<string, ProviderReport> reports;
+    private Dictionary<string, ProviderReport> reports = new Dictionary<string, ProviderReport>();
 
     /// <summary>Reports currently in flight, preventing duplicate official API requests.</summary>
-    private HashSet<string> reportFetching;
+    private HashSet<string> reportFetching = new HashSet<string>();
 
     /// <summary>Native notification-area icon.</summary>
     private System.Windows.Forms.NotifyIcon trayIcon;
@@ -91,17 +92,17 @@ internal partial class GlassWindow : Window
 
     /// <summary>Generation token for provider reports. A key change advances it and
     /// prevents an older request from repopulating the key cache.</summary>
-    private Dictionary<string, int> reportRevision;
+    private Dictionary<string, int> reportRevision = new Dictionary<string, int>();
 
     // Per-provider spend ledgers. Selecting a different provider activates its own ledger,
     // instead of reporting the delta from another account as new usage.
-    private Dictionary<string, SpendLedger> ledgers;
+    private Dictionary<string, SpendLedger> ledgers = new Dictionary<string, SpendLedger>();
 
     // State
-    private Config cfg;
+    private Config cfg = new Config();
     private bool credentialMigrationPending;
     private bool credentialReadError;
-    private StatsData stats;
+    private StatsData stats = new StatsData();
     private bool offline;
 
     // Balance
@@ -115,12 +116,15 @@ internal partial class GlassWindow : Window
 
     // Active provider's spend ledger (mirrored from ledgers)
     private string lastBalCur;
-    private Dictionary<string, double> spendDays;
-    private double spendLast;
-    private Dictionary<string, BalInfo> bals;          // id -> last result
-    private HashSet<string> fetching;                  // ids with a request in flight
+    private Dictionary<string, double> spendDays = new Dictionary<string, double>();
+    private double spendLast = -1;
+    private Dictionary<string, BalInfo> bals = new Dictionary<string, BalInfo>();          // id -> last result
+    private HashSet<string> fetching = new HashSet<string>();                  // ids with a request in flight
     private int editProviderIdx = -1;                  // which provider the editor shows
-    private JavaScriptSerializer js;
+    // Form, density and language switch state of the settings panel
+    private bool permShowing, clearTokenFocus, panelAnimPending, refreshPanelMetrics, tkPanelMode;
+    private double permCenterX;
+    private JavaScriptSerializer js = new JavaScriptSerializer();
 
     // Update check
     private bool updateBusy;
@@ -196,8 +200,8 @@ internal partial class GlassWindow : Window
     private long rollFrom, rollTo;
     private double rollDur;
     private DateTime rollStart;
-    private List<LabelRoll> activeRolls;
-    private Dictionary<string, double[]> lastVals;
+    private List<LabelRoll> activeRolls = new List<LabelRoll>();
+    private Dictionary<string, double[]> lastVals = new Dictionary<string, double[]>();
     private DispatcherTimer labelTimer;
     private bool pendingReveal;
     private bool dragBusy;
@@ -207,7 +211,7 @@ internal partial class GlassWindow : Window
     private double raMs;
     private bool raSpring;
     private DateTime raStart;
-    private Stopwatch rectClock;
+    private Stopwatch rectClock = new Stopwatch();
 
     private int repaintTicks;
     private int watchTicks;

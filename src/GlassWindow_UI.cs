@@ -5,6 +5,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
+using TokenGlass;
 
 partial class GlassWindow : Window {
     // 数字/标签逐位滚动：原值与插值参数

@@ -190,6 +190,76 @@ internal partial class GlassWindow : Window
         };
     }
 
+    // The program's folder, without a trailing separator: a quoted "C:\X\" argument would end
+    // in an escaped quote.
+    string AppDir() { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/'); }
+    string LauncherPath() { return Path.Combine(AppDir(), "TokenGlass.ps1"); }
+
+    // stats.py as WSL sees it: C:\Apps\X\stats.py becomes /mnt/c/Apps/X/stats.py.
+    string StatsScriptPath()
+    {
+        string path = Path.Combine(AppDir(), "stats.py");
+        if (path.Length > 1 && path[1] == ':') path = "/mnt/" + char.ToLowerInvariant(path[0]) + path.Substring(2);
+        return path.Replace('\\', '/');
+    }
+
+    // Installed WSL distributions from `wsl.exe -l -q` (UTF-16LE), read once; empty when wsl.exe
+    // is missing or fails, so ReadStats falls back to the default distribution.
+    List<string> WslDistros()
+    {
+        if (wslDistros != null) return wslDistros;
+        wslDistros = new List<string>();
+        try
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("wsl.exe", "-l -q");
+            psi.CreateNoWindow = true;
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
+            psi.StandardOutputEncoding = Encoding.Unicode;
+            using (Process p = Process.Start(psi))
+            {
+                string outp = p.StandardOutput.ReadToEnd();
+                if (!p.WaitForExit(5000) || p.ExitCode != 0) return wslDistros;
+                foreach (string line in outp.Replace("\0", "").Split('\r', '\n'))
+                    if (line.Trim().Length > 0) wslDistros.Add(line.Trim());
+            }
+        }
+        catch (Exception ex) { Log("wsl list err " + ex.Message); }
+        return wslDistros;
+    }
+
+    // "Start with Windows": a Run value that starts the running exe, removed when turned off.
+    void SetAutostart(bool on)
+    {
+        try
+        {
+            using (Microsoft.Win32.RegistryKey run = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run"))
+            {
+                if (on) run.SetValue("TokenGlass", "\"" + Process.GetCurrentProcess().MainModule.FileName + "\"");
+                else run.DeleteValue("TokenGlass", false);
+            }
+        }
+        catch (Exception ex) { Log("autostart " + ex.Message); }
+    }
+
+    // Registers again on every start, so a moved program still starts.
+    void EnsureAutostart() { if (cfg.autostart) SetAutostart(true); }
+
+    // TokenGlass.ico beside the exe when it exists, else the exe's own icon, as the tray does.
+    void LoadAppIcon()
+    {
+        try
+        {
+            string iconPath = Path.Combine(AppDir(), "TokenGlass.ico");
+            using (System.Drawing.Icon icon = File.Exists(iconPath) ? new System.Drawing.Icon(iconPath)
+                : System.Drawing.Icon.ExtractAssociatedIcon(Process.GetCurrentProcess().MainModule.FileName))
+                Icon = Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+        }
+        catch (Exception ex) { Log("icon " + ex.Message); }
+    }
+
+    void RefreshThemedAppIcon() { if (appWindow != null) appWindow.Icon = Icon; }
+
     void OpenAppWindow()
     {
         if (closingFlux) return;

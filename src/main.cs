@@ -330,6 +330,37 @@ static class ProviderUsageApi {
     }
 }
 
+/// <summary>
+/// Balances keep their raw value and the provider's own currency; MoneyText converts them once,
+/// here, at the user's manual "1 USD = CNY" reference rate.
+/// </summary>
+static class CurrencyDisplay {
+    public static string Normalize(string currency) {
+        string c = (currency ?? "").Trim();
+        if (c == "$" || c.Equals("usd", StringComparison.OrdinalIgnoreCase)) return "USD";
+        if (c == "¥" || c.Equals("cny", StringComparison.OrdinalIgnoreCase) || c.Equals("rmb", StringComparison.OrdinalIgnoreCase)) return "CNY";
+        if (c == "€") return "EUR";
+        return c.ToUpperInvariant();
+    }
+    public static double Convert(double value, string from, string to, double usdCnyRate) {
+        from = Normalize(from); to = Normalize(to);
+        if (from == "USD" && to == "CNY") return value * usdCnyRate;
+        if (from == "CNY" && to == "USD") return value / usdCnyRate;
+        // The same currency, or a pair without a rate, stays as it is.
+        return value;
+    }
+    public static string Format(double value, string currency, string displayCurrency, double usdCnyRate) {
+        string cur = Normalize(currency), shown = Normalize(displayCurrency);
+        // "original" shows the value as it is; USD and CNY convert only what has a rate.
+        if ((shown == "USD" || shown == "CNY") && (cur == "USD" || cur == "CNY")) { value = Convert(value, cur, shown, usdCnyRate); cur = shown; }
+        string number = value.ToString("0.00", CultureInfo.InvariantCulture);
+        if (cur == "USD") return "$" + number;
+        if (cur == "CNY") return "¥" + number;
+        if (cur == "EUR") return "€" + number;
+        return cur == "" ? number : number + " " + cur;
+    }
+}
+
 sealed class SiteUpdateManifest {
     internal string VersionName; internal string DownloadUrl; internal string Sha256;
     internal static SiteUpdateManifest Parse(string json) {
@@ -406,6 +437,16 @@ internal class UsageData { public long tokens, input, output, cacheRead, cacheWr
 /// </summary>
 internal class HourBucket { public long t; public long tokens, input, output, cacheRead, cacheWrite, msgs; public double cost; }
 internal class ModelStat { public string model; public long tokens, msgs; public double cost; public long input; public long output; }
+/// <summary>
+/// One provider's official usage and cost for a period; fetchedAt is UTC.
+/// </summary>
+internal class ProviderReport { public UsageData usage = new UsageData(); public bool usageOk, costOk;
+    public List<ModelStat> models = new List<ModelStat>(); public List<HourBucket> buckets = new List<HourBucket>();
+    public string error; public DateTime fetchedAt; }
+/// <summary>
+/// A provider's balance drops by local day ("yyyy-MM-dd"); last is -1 until a first balance.
+/// </summary>
+internal class SpendLedger { public double last = -1; public string currency = ""; public Dictionary<string, double> days = new Dictionary<string, double>(); }
 internal class ProviderUsageStat { public string provider; public UsageData today = new UsageData(), week = new UsageData(), month = new UsageData(); }
 internal class ProviderCfg { public string id = "", name = "", key = "", baseUrl = "", balancePath = "", kind = ""; public double monthlyBudgetUsd; }
 internal class BalInfo { public bool loaded; public string text = ""; public bool offline = true; public bool noApi = false; public double num = double.NaN; public string cur = ""; }
@@ -419,6 +460,7 @@ internal class Config {
     public string weekMode = "rolling"; public bool topmost = true; public bool autoHideGames = true; public bool autostart = true;
     public string key = ""; public string provider = "deepseek"; public string usageSource = "auto"; public List<ProviderCfg> providers = new List<ProviderCfg>();
     public double widgetX = -1, widgetY = -1, barX = -1, barY = -1;
+    public double permX = -1;
     public int frost = 70; public string sideEdge = "right"; public double sideY = -1;
     public string lang = "zh";
     public string animSpeed = "normal";
