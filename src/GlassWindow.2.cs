@@ -448,8 +448,8 @@ internal partial class GlassWindow : Window {
   void StartBlobDrift() {
     if (blobTimer == null) {
       blobTimer = new DispatcherTimer();
-      // The interval is fixed when the timer is created, so a later frame-rate change does not
-      // reach an existing timer.
+      // The interval is set when the timer is created; ApplyAnimFps carries a later frame-rate
+      // change to the existing timer.
       blobTimer.Interval = TimeSpan.FromMilliseconds(1000.0 / AnimFpsClamped());
       blobTimer.Tick += delegate { BlobTick(); };
     }

@@ -182,7 +182,7 @@ partial class GlassWindow : Window {
         Slider slFps = MakeSlider(15, 60, AnimFpsClamped(), 5, true);
         slFps.ValueChanged += delegate {
             cfg.animFps = (int)Math.Round(slFps.Value);
-            fpsVal.Text = AnimFpsClamped() + " fps"; SaveConfigDebounced();
+            fpsVal.Text = AnimFpsClamped() + " fps"; SaveConfigDebounced(); ApplyAnimFps();
         };
         AddBlock(bodies, SliderField(T("帧率", "Frame rate"), slFps, fpsVal));
         // Stored depth is 0..3 but shown as 1..4; depth 2 reads "3 / 4".
