@@ -538,7 +538,8 @@ partial class GlassWindow : Window {
     }
 
     void ResetTimer() {
-        // The same 5-second floor as the constructor; restarting applies the interval at once.
+        // The refresh interval is floored at 5 seconds, whatever the config holds; restarting
+        // applies a new interval at once.
         refreshTimer.Interval = TimeSpan.FromSeconds(Math.Max(5, cfg.refreshSec));
         refreshTimer.Stop(); refreshTimer.Start();
     }

@@ -88,10 +88,8 @@ internal partial class GlassWindow : Window
         Closing += delegate { SaveConfig(); };
 
         refreshTimer = new DispatcherTimer();
-        // The refresh interval is floored at 5 seconds, whatever the config holds.
-        refreshTimer.Interval = TimeSpan.FromSeconds(Math.Max(5, cfg.refreshSec));
         refreshTimer.Tick += delegate { RefreshNow(); };
-        refreshTimer.Start();
+        ResetTimer();
 
         gameTimer = new DispatcherTimer();
         gameTimer.Interval = TimeSpan.FromSeconds(3);
