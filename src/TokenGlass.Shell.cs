@@ -126,15 +126,7 @@ internal partial class GlassWindow : Window
     void InitFluxShell()
     {
         trayIcon = new System.Windows.Forms.NotifyIcon();
-        trayIcon.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Process.GetCurrentProcess().MainModule.FileName);
-        string iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TokenGlass.ico");
-        if (File.Exists(iconPath))
-        {
-            // The icon extracted from the executable is disposed before it is replaced by the .ico
-            // file.
-            trayIcon.Icon.Dispose();
-            trayIcon.Icon = new System.Drawing.Icon(iconPath);
-        }
+        trayIcon.Icon = ShellIcon();
         var menu = new System.Windows.Forms.ContextMenuStrip();
         menu.Items.Add("打开 Gather Flux / Open app", null, delegate {
             // Menu actions are queued onto the WPF dispatcher instead of running inside the
@@ -243,14 +235,20 @@ internal partial class GlassWindow : Window
     // Registers again on every start, so a moved program still starts.
     void EnsureAutostart() { if (cfg.autostart) SetAutostart(true); }
 
-    // TokenGlass.ico beside the exe when it exists, else the exe's own icon, as the tray does.
+    // TokenGlass.ico beside the exe when it exists, else the exe's own icon: the tray's and the
+    // windows' icon.
+    System.Drawing.Icon ShellIcon()
+    {
+        string iconPath = Path.Combine(AppDir(), "TokenGlass.ico");
+        return File.Exists(iconPath) ? new System.Drawing.Icon(iconPath)
+            : System.Drawing.Icon.ExtractAssociatedIcon(Process.GetCurrentProcess().MainModule.FileName);
+    }
+
     void LoadAppIcon()
     {
         try
         {
-            string iconPath = Path.Combine(AppDir(), "TokenGlass.ico");
-            using (System.Drawing.Icon icon = File.Exists(iconPath) ? new System.Drawing.Icon(iconPath)
-                : System.Drawing.Icon.ExtractAssociatedIcon(Process.GetCurrentProcess().MainModule.FileName))
+            using (System.Drawing.Icon icon = ShellIcon())
                 Icon = Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
         }
         catch (Exception ex) { Log("icon " + ex.Message); }
