@@ -273,8 +273,8 @@ internal partial class GlassWindow : Window {
             bool full = IsFullscreen(fg);
             if (full) {
                 // hiddenByGame makes Hide and Show run only once per transition, not on every
-                // check.
-                if (!hiddenByGame) {
+                // check. Only a visible widget is hidden, so only it is shown again.
+                if (!hiddenByGame && IsVisible) {
                     hiddenByGame = true;
                     Hide();
                     Log("hidden by fullscreen app");

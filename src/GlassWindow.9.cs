@@ -94,8 +94,7 @@ partial class GlassWindow : Window {
         // An unknown theme falls back to dark, index 0.
         int ti = cfg.theme == "light" ? 1 : cfg.theme == "system" ? 2 : 0;
         SegmentedControl themeSeg = new SegmentedControl(new[] { T("深色", "Dark"), T("浅色", "Light"), T("跟随", "System") }, ti, brushPrimary, brushSecondary, delegate(int i) {
-            cfg.theme = themeKeys[i]; SaveConfigDebounced(); ApplyTheme();
-            if (appSettingsMode && appWindow != null) appWindow.Repaint();
+            cfg.theme = themeKeys[i]; SaveConfigDebounced(); AnimateThemeChange();
         }, false);
         AddBlock(bodies, Field(T("主题", "Theme"), themeSeg));
         AddAppSettingsSection(bodies, T("个性化", "Personalization"), T("自定义应用背景、色彩和视觉风格。", "Personalize the app background, colors and visual style."));

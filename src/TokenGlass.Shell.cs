@@ -329,10 +329,11 @@ internal partial class GlassWindow : Window
         appSettingsMode = false; settingsOpen = false;
         cfg.showWidget = true; SaveConfig();
         BeginAnimation(OpacityProperty, null);
-        // Opacity is set to 0 before Show so the widget does not flash at full opacity. Bounds are
-        // read after ApplyLayout so they match its final placement.
+        // Opacity is set to 0 before Show so the widget does not flash at full opacity. The content
+        // is rebuilt from the current settings, and bounds are read after ApplyLayout so they match
+        // its final placement.
         Opacity = 0;
-        Show(); ApplyLayout(); Rect origin = AppWidgetMorphBounds();
+        Show(); Rebuild(); ApplyLayout(); Rect origin = AppWidgetMorphBounds();
         var fade = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(morphDurationMs));
         fade.EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut };
         fade.Completed += delegate { BeginAnimation(OpacityProperty, null); Opacity = 1; };
