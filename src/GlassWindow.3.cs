@@ -648,12 +648,12 @@ internal partial class GlassWindow : Window {
 
   // CompositionTarget-driven rect animation (see RectAnimTick).
   void AnimateRectTo(double nl, double nt, double nw, double nh, double ms, bool spring) {
-    Log("rectAnim " + (int)raOw + "x" + (int)raOh + " -> " + (int)nw + "x" + (int)nh + " ms=" + (int)ms);
     raOl = this.Left; raOt = this.Top;
     // The start size comes from the rendered size when there is one, so a retarget begins where
     // the window actually is.
     raOw = (this.ActualWidth > 0) ? this.ActualWidth : this.Width;
     raOh = (this.ActualHeight > 0) ? this.ActualHeight : this.Height;
+    Log("rectAnim " + (int)raOw + "x" + (int)raOh + " -> " + (int)nw + "x" + (int)nh + " ms=" + (int)ms);
     raNl = nl; raNt = nt; raNw = nw; raNh = nh; raMs = ms; raSpring = spring;
     raStart = DateTime.Now; rectClock.Restart();
     // Subscribe only once; a call during a running animation just retargets it from the current

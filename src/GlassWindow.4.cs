@@ -699,6 +699,8 @@ partial class GlassWindow : Window
             psi.StandardOutputEncoding = Encoding.UTF8;
             using (Process p = Process.Start(psi))
             {
+                // stderr is drained in the background so a chatty script cannot fill its pipe and block.
+                p.BeginErrorReadLine();
                 string outp = null;
                 // stdout is read on its own thread so the timeout can be enforced; ReadToEnd
                 // blocks until the pipe closes.

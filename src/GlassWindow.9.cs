@@ -36,15 +36,15 @@ partial class GlassWindow : Window {
             // 切换形态时把当前窗口几何存入旧形态的记忆位，供切回时恢复
             if (permShowing) { if (IsBar()) RememberBarGeom(); cfg.permX = permCenterX; }
             else RememberGeom(IsBar());
-            cfg.form = keys[i];
             bool wasBar = IsBar();
+            cfg.form = keys[i];
             if (wasBar) RememberBarGeom();            // BuildSettingsPanel 不经菜单路径
             // A negative permX stays at -1 as the unset marker; only a value already set takes the
             // current permCenterX.
             cfg.permX = cfg.permX >= 0 ? permCenterX : -1;
             ApplyLayout();
             RestoreGeomFor(IsBar());
-            if (wasBar) RestoreBarGeom();
+            if (IsBar()) RestoreBarGeom();
             Rebuild();
             // 切到 Token 用量时清除默认聚焦/悬浮，避免经济来源意外高亮。
             clearTokenFocus = true;
@@ -234,7 +234,7 @@ partial class GlassWindow : Window {
         TextBlock wbVal = TB(MoneyText(cfg.displayCurrency == "original" ? balanceCur : cfg.displayCurrency, cfg.warnBalanceAmount), 12.5, brushPrimary);
         // Kept in a field, so the label outlives this build.
         warningValueLabel = wbVal;
-        Slider slWarn = MakeSlider(1, WIDGET_H, cfg.warnBalanceAmount, 1, true);
+        Slider slWarn = MakeSlider(1, 200, cfg.warnBalanceAmount, 1, true);
         slWarn.ValueChanged += delegate (object s, RoutedPropertyChangedEventArgs<double> e) {
             cfg.warnBalanceAmount = (int)Math.Round(slWarn.Value);
             wbVal.Text = MoneyText(cfg.displayCurrency == "original" ? balanceCur : cfg.displayCurrency, cfg.warnBalanceAmount);

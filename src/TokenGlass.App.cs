@@ -40,6 +40,8 @@ internal static class FluxSmoothScroll {
         }
 
         private void Tick(object sender, EventArgs e) {
+            // Content that shrank during a glide lowers the reachable target with it.
+            target = Math.Min(target, viewer.ScrollableHeight);
             var remaining = target - viewer.VerticalOffset;
             // Within 0.7 px the offset snaps exactly onto the target and the timer stops.
             if (Math.Abs(remaining) < 0.7) {

@@ -104,8 +104,8 @@ static class BillingApi {
             return "start_time=" + (long)(start.ToUniversalTime() - Epoch).TotalSeconds
                 + "&end_time=" + (long)(end.ToUniversalTime() - Epoch).TotalSeconds;
         // The other kind takes ISO-8601 UTC timestamps, escaped because of the colons.
-        return "starting_at=" + Uri.EscapeDataString(start.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"))
-            + "&ending_at=" + Uri.EscapeDataString(end.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"));
+        return "starting_at=" + Uri.EscapeDataString(start.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture))
+            + "&ending_at=" + Uri.EscapeDataString(end.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture));
     }
     public static string Get(string url, string key, string kind) {
         Uri uri;

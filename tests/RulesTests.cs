@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -61,7 +62,15 @@ public class BillingRulesTests {
         var end = new DateTime(2026, 12, 2, 6, 30, 0, DateTimeKind.Utc);
 
         Assert.Equal("start_time=1796083200&end_time=1796193000", BillingApi.Query("openai", start, end));
-        Assert.Equal("starting_at=2026-12-01T00%3A00%3A00Z&ending_at=2026-12-02T06%3A30%3A00Z", BillingApi.Query("anthropic", start, end));
+        var iso = "starting_at=2026-12-01T00%3A00%3A00Z&ending_at=2026-12-02T06%3A30%3A00Z";
+        Assert.Equal(iso, BillingApi.Query("anthropic", start, end));
+
+        var dotted = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        dotted.DateTimeFormat.TimeSeparator = ".";
+        var saved = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = dotted;
+        try { Assert.Equal(iso, BillingApi.Query("anthropic", start, end)); }
+        finally { CultureInfo.CurrentCulture = saved; }
     }
 }
 

@@ -348,7 +348,7 @@ namespace TokenGlass
                 pill.Height = segH;
                 pill.Width = (ActualWidth > 0 ? ActualWidth : 32) - pad * 2;
                 // A resize snaps the pill to the selected segment without animating.
-                if (pillTr != null) pillTr.Y = index * segH;
+                if (pillTr != null) { pillTr.BeginAnimation(TranslateTransform.YProperty, null); pillTr.Y = index * segH; }
             }
             else
             {
@@ -356,7 +356,7 @@ namespace TokenGlass
                 double segW = (ww2 - pad * 2) / items.Length;
                 if (segW < 10) segW = 10;
                 pill.Width = segW;
-                if (pillTr != null) pillTr.X = index * segW;
+                if (pillTr != null) { pillTr.BeginAnimation(TranslateTransform.XProperty, null); pillTr.X = index * segW; }
             }
         }
     }
