@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""OpenClaw local usage for the widget (ParseStats in GlassWindow.4.cs reads what this prints).
+"""OpenClaw local usage for the widget (ParseStats in GlassWindow.LayoutData.cs reads what this prints).
 
 Reads the assistant messages in OpenClaw's session transcripts, <state>/agents/<agent>/sessions/
 <session>.jsonl, where <state> is $OPENCLAW_STATE_DIR or ~/.openclaw, and prints one JSON object:
