@@ -326,7 +326,7 @@ internal partial class GlassWindow : Window {
       // the handle exists.
       if (h == IntPtr.Zero) return;
       int dark = (EffectiveTheme() == "dark") ? 1 : 0;
-      Native.DwmSetWindowAttribute(h, 20, ref dark, 4);
+      Native.DwmSetWindowAttribute(h, Native.DWMWA_USE_IMMERSIVE_DARK_MODE, ref dark, 4);
     } catch { }
   }
 
@@ -488,10 +488,10 @@ internal partial class GlassWindow : Window {
     try { Process.GetCurrentProcess().PriorityClass = cfg.ecoFirst ? ProcessPriorityClass.BelowNormal : ProcessPriorityClass.Normal; } catch (Exception ex) { Log("eco prio " + ex.Message); }
     try {
       Native.PROCESS_POWER_THROTTLING_STATE st = new Native.PROCESS_POWER_THROTTLING_STATE();
-      st.Version = 1;
-      st.ControlMask = 1;
-      st.StateMask = cfg.ecoFirst ? 1U : 0U;
-      bool ok = Native.SetProcessInformation(Process.GetCurrentProcess().Handle, 4, ref st, (uint)Marshal.SizeOf(st));
+      st.Version = Native.PROCESS_POWER_THROTTLING_CURRENT_VERSION;
+      st.ControlMask = Native.PROCESS_POWER_THROTTLING_EXECUTION_SPEED;
+      st.StateMask = cfg.ecoFirst ? Native.PROCESS_POWER_THROTTLING_EXECUTION_SPEED : 0U;
+      bool ok = Native.SetProcessInformation(Process.GetCurrentProcess().Handle, Native.ProcessPowerThrottling, ref st, (uint)Marshal.SizeOf(st));
       Log("eco qos=" + (cfg.ecoFirst ? "on" : "off") + " prio=" + Process.GetCurrentProcess().PriorityClass + " ret=" + ok);
     } catch (Exception ex) { Log("eco qos " + ex.Message); }
   }

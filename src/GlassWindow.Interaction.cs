@@ -178,7 +178,7 @@ internal partial class GlassWindow : Window {
             if (nx > maxX) nx = maxX; if (ny > maxY) ny = maxY;
             // The flags are SWP_NOSIZE, SWP_NOZORDER and SWP_NOACTIVATE, so only the position
             // changes. The coordinates are device pixels, not DIPs.
-            SetWindowPos(h, IntPtr.Zero, (int)nx, (int)ny, 0, 0, 0x0001 | 0x0004 | 0x0010);
+            SetWindowPos(h, IntPtr.Zero, (int)nx, (int)ny, 0, 0, SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE);
         } finally {
             dragBusy = false;
         }
@@ -296,9 +296,9 @@ internal partial class GlassWindow : Window {
         if (hwnd == IntPtr.Zero) return false;
         Native.RECT r;
         if (!Native.GetWindowRect(hwnd, out r)) return false;
-        // Indices 0 and 1 are SM_CXSCREEN and SM_CYSCREEN, the primary screen size. The 2 px slack
+        // SM_CXSCREEN and SM_CYSCREEN give the primary screen size. The 2 px slack
         // still counts windows that are just short of full size.
-        int sw = Native.GetSystemMetrics(0), sh = Native.GetSystemMetrics(1);
+        int sw = Native.GetSystemMetrics(Native.SM_CXSCREEN), sh = Native.GetSystemMetrics(Native.SM_CYSCREEN);
         int w = r.Right - r.Left, h = r.Bottom - r.Top;
         if (w < sw - 2 || h < sh - 2) return false;
         uint pid;

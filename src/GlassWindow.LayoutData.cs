@@ -64,7 +64,7 @@ partial class GlassWindow : Window
                 SetWindowPos(hwnd, IntPtr.Zero,
                     (int)Math.Round(nl * sx), (int)Math.Round(nt * sy),
                     (int)Math.Round(nw * sx), (int)Math.Round(nh * sy),
-                    20u); // SWP_NOZORDER | SWP_NOACTIVATE
+                    SWP_NOZORDER | SWP_NOACTIVATE);
             }
 
             // On the last tick the exact targets are written back into the WPF properties, so they
@@ -868,7 +868,7 @@ partial class GlassWindow : Window
         // exceptions from GetResponse to the caller.
         req.Timeout = 8000;
         req.ReadWriteTimeout = 8000;
-        req.UserAgent = "TokenGlass/v0.1.3Revise2";
+        req.UserAgent = "TokenGlass/" + VERSION;
         // The GitHub JSON Accept header is sent only to api.github.com.
         if (url != null && url.IndexOf("api.github.com", StringComparison.OrdinalIgnoreCase) >= 0)
         {
@@ -897,7 +897,7 @@ partial class GlassWindow : Window
         req.Timeout = 30000;
         req.ReadWriteTimeout = 30000;
         req.AllowAutoRedirect = true;
-        req.UserAgent = "TokenGlass/v0.1.3Revise2";
+        req.UserAgent = "TokenGlass/" + VERSION;
         using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
         using (Stream src = resp.GetResponseStream())
         using (FileStream fs = new FileStream(dest, FileMode.Create, FileAccess.Write))

@@ -174,7 +174,7 @@ internal partial class GlassWindow : Window {
       IntPtr h = HandleNow(); if (h == IntPtr.Zero) return;
       int b = 3;   // acrylic (transient window) backdrop
       // The size argument is 4, the byte size of the int value.
-      Native.DwmSetWindowAttribute(h, 38 /* system backdrop type */, ref b, 4);
+      Native.DwmSetWindowAttribute(h, Native.DWMWA_SYSTEMBACKDROP_TYPE, ref b, 4);
     } catch { }
   }
   // ---------- anti-stall ----------
@@ -355,7 +355,7 @@ internal partial class GlassWindow : Window {
     try {
       if (msg == WM_POWERBROADCAST) {
         int pbt = wParam.ToInt32();
-        if (pbt == PBT_APMRESUMEAUTOMATIC || pbt == 7 /*RESUMESUSPEND*/) ScheduleResume("power");
+        if (pbt == PBT_APMRESUMEAUTOMATIC || pbt == PBT_APMRESUMESUSPEND) ScheduleResume("power");
       } else if (msg == WM_DISPLAYCHANGE) {
         ScheduleResume("display");
       } else if (msg == WM_DWMCOMPOSITIONCHANGED
@@ -453,9 +453,9 @@ internal partial class GlassWindow : Window {
       ApplyDarkTitleBar();
       if (AcrylicActive()) {
         int roundDefault = 2;   // round corners
-        Native.DwmSetWindowAttribute(h, 33 /* window corner preference */, ref roundDefault, sizeof(int));
+        Native.DwmSetWindowAttribute(h, Native.DWMWA_WINDOW_CORNER_PREFERENCE, ref roundDefault, sizeof(int));
         int ncPolicy = 1;       // non-client rendering disabled
-        Native.DwmSetWindowAttribute(h, 2 /* non-client rendering policy */, ref ncPolicy, sizeof(int));
+        Native.DwmSetWindowAttribute(h, Native.DWMWA_NCRENDERING_POLICY, ref ncPolicy, sizeof(int));
         // extend DWM frame into the whole client area so the backdrop material shows through
         Native.MARGINS m;
         // Margins of -1 extend the frame over the entire client area.
@@ -466,14 +466,14 @@ internal partial class GlassWindow : Window {
         if (src != null && src.CompositionTarget != null)
           src.CompositionTarget.BackgroundColor = System.Windows.Media.Colors.Transparent;
         int bd = 3;             // acrylic (transient window) backdrop
-        int brc = Native.DwmSetWindowAttribute(h, 38 /* system backdrop type */, ref bd, sizeof(int));
+        int brc = Native.DwmSetWindowAttribute(h, Native.DWMWA_SYSTEMBACKDROP_TYPE, ref bd, sizeof(int));
         Log("dwm frosted frame=" + rc + " backdrop=" + brc);
       } else {
         // no rounding and no material in the solid path
         int rect = 1;           // do not round
-        Native.DwmSetWindowAttribute(h, 33 /* window corner preference */, ref rect, sizeof(int));
+        Native.DwmSetWindowAttribute(h, Native.DWMWA_WINDOW_CORNER_PREFERENCE, ref rect, sizeof(int));
         int none = 1;           // no backdrop
-        Native.DwmSetWindowAttribute(h, 38 /* system backdrop type */, ref none, sizeof(int));
+        Native.DwmSetWindowAttribute(h, Native.DWMWA_SYSTEMBACKDROP_TYPE, ref none, sizeof(int));
         Log("dwm clear (layered window)");
       }
       // The corner radius depends on AcrylicActive, so the clip is rebuilt after the mode is
@@ -628,7 +628,7 @@ internal partial class GlassWindow : Window {
     try {
       IntPtr h = HandleNow(); if (h == IntPtr.Zero) return;
       int b = on ? 3 : 1;   // acrylic or no backdrop
-      Native.DwmSetWindowAttribute(h, 38 /* system backdrop type */, ref b, sizeof(int));
+      Native.DwmSetWindowAttribute(h, Native.DWMWA_SYSTEMBACKDROP_TYPE, ref b, sizeof(int));
     } catch { }
   }
   // Corner preference (non-layered only) and backdrop type for the current mode.
@@ -639,10 +639,10 @@ internal partial class GlassWindow : Window {
       // cases.
       if (!layeredWindow) {
         int corner = AcrylicActive() ? 2 : 1;   // round or do not round
-        Native.DwmSetWindowAttribute(h, 33 /* window corner preference */, ref corner, sizeof(int));
+        Native.DwmSetWindowAttribute(h, Native.DWMWA_WINDOW_CORNER_PREFERENCE, ref corner, sizeof(int));
       }
       int bd = AcrylicActive() ? 3 : 1;         // acrylic or no backdrop
-      Native.DwmSetWindowAttribute(h, 38 /* system backdrop type */, ref bd, sizeof(int));
+      Native.DwmSetWindowAttribute(h, Native.DWMWA_SYSTEMBACKDROP_TYPE, ref bd, sizeof(int));
     } catch { }
   }
 

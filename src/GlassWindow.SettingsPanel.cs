@@ -358,7 +358,7 @@ partial class GlassWindow : Window {
         }
         AddAppSettingsSection(bodies, T("更新与关于", "Updates & about"), T("查看版本并管理更新检查。", "Review the version and update preferences."));
         {
-            TextBlock ver = TB("Gather Flux v0.1.3Revise2", 11.5, brushSecondary);
+            TextBlock ver = TB("Gather Flux " + VERSION, 11.5, brushSecondary);
             ver.Margin = new Thickness(0, 2, 0, 6);
             AddBlock(bodies, ver);
             updateLine = TB(T("检查更新", "Check for updates"), 12.5, brushSecondary);
