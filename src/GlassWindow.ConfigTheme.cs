@@ -549,7 +549,7 @@ internal partial class GlassWindow : Window {
   void RepaintSoon() {
     if (repaintTimer == null) {
       repaintTimer = new DispatcherTimer();
-      repaintTimer.Interval = TimeSpan.FromMilliseconds(SIDE_W_DETAILED);
+      repaintTimer.Interval = TimeSpan.FromMilliseconds(110);
       repaintTimer.Tick += delegate {
         repaintTicks++;
         NudgeRender();

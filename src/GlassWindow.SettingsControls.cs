@@ -34,9 +34,9 @@ internal partial class GlassWindow : Window
     void StyleSettingsActionButton(Button button, bool primary)
     {
         button.Padding = new Thickness(14, 9, 14, 9);
-        // Settings mode uses a larger font and the bar height as its minimum.
+        // Settings mode uses a larger font and a minimum height of 42.
         button.FontSize = appSettingsMode ? 13.5 : 12.5;
-        if (appSettingsMode) button.MinHeight = BAR_H_SIMPLE;
+        if (appSettingsMode) button.MinHeight = 42;
         button.Foreground = brushPrimary;
         button.Background = primary ?
             new SolidColorBrush(Color.FromArgb(78, 74, 164, 207)) :

@@ -82,11 +82,11 @@ internal partial class GlassWindow : Window {
     TextBlock GlyphBlock(string glyph, double size, Brush fg) { TextBlock g = TB(glyph, size, fg); g.FontFamily = new FontFamily(GLYPHFONT); g.TextAlignment = TextAlignment.Center; return g; }
 
     Button IconButton(string glyph, double size, string tip) { Button b = new Button(); b.Width = size + 20; b.Height = size + 18; b.Background = Brushes.Transparent; b.BorderThickness = new Thickness(0); b.Padding = new Thickness(0); b.Cursor = Cursors.Hand; b.ToolTip = tip; b.VerticalAlignment = VerticalAlignment.Center; b.Content = GlyphBlock(glyph, size, brushSecondary); StyleIconButton(b);
-        b.MouseEnter += delegate { ScaleEl(b, 1.14, SIDE_W_DETAILED); };
+        b.MouseEnter += delegate { ScaleEl(b, 1.14, 110); };
         b.MouseLeave += delegate { ScaleEl(b, 1.0, 150); };
         b.PreviewMouseLeftButtonDown += delegate { ScaleEl(b, 0.86, 70); };
         // Release returns to the hover scale, since the pointer is still over the button.
-        b.PreviewMouseLeftButtonUp += delegate { ScaleEl(b, 1.14, SIDE_W_DETAILED); };
+        b.PreviewMouseLeftButtonUp += delegate { ScaleEl(b, 1.14, 110); };
         return b; }
     void StyleIconButton(Button b) {
         // Keep the original content-sized transparent button; only add icon hover/press feedback.
@@ -135,7 +135,7 @@ internal partial class GlassWindow : Window {
     UIElement MakeDensitySeg(bool full, bool vertical) { string[] keys = new string[] { "simple", "normal", "detailed" }; int sel = cfg.density == "simple" ? 0 : cfg.density == "detailed" ? 2 : 1; string[] labels = full ? new string[] { T("简单", "Simple"), T("正常", "Normal"), T("详细", "Detailed") } : new string[] { T("简", "S"), T("常", "N"), T("详", "D") }; SegmentedControl s = new SegmentedControl(labels, sel, brushPrimary, brushSecondary, delegate(int i) { cfg.density = keys[i]; SaveConfigDebounced();
         // While settings are open, the rebuild waits on a one-shot timer that stops itself on its
         // first tick.
-        if (settingsOpen) { DispatcherTimer dt = new DispatcherTimer(); dt.Interval = TimeSpan.FromMilliseconds(WIDGET_W); dt.Tick += delegate { dt.Stop(); Rebuild(); }; dt.Start(); QueuePanelRefresh(); return; }
+        if (settingsOpen) { DispatcherTimer dt = new DispatcherTimer(); dt.Interval = TimeSpan.FromMilliseconds(330); dt.Tick += delegate { dt.Stop(); Rebuild(); }; dt.Start(); QueuePanelRefresh(); return; }
         // Bar, taskbar and side forms animate their width. The floating widget animates its whole
         // rectangle.
         Rebuild(); BeginContentCrossFade(320);
@@ -249,13 +249,13 @@ internal partial class GlassWindow : Window {
     }
 
     /// <summary>
-    /// Fixed 52-wide label column and SIDE_W_SIMPLE-wide value column, with the bar filling the
+    /// Fixed 52-wide label column and 74-wide value column, with the bar filling the
     /// rest. The bar's Maximum of 100 means callers set a percentage.
     /// </summary>
     UIElement DetailRow(string label, out TextBlock val, out ProgressBar bar) {
         Grid row = new Grid(); row.Height = 20;
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(52) });
-        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(SIDE_W_SIMPLE) });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(74) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         TextBlock lb = TB(label, 11.5, brushSecondary); lb.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(lb, 0); row.Children.Add(lb);
         val = TB("0", 11.5, brushPrimary); val.VerticalAlignment = VerticalAlignment.Center; Grid.SetColumn(val, 1); row.Children.Add(val);

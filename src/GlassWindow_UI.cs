@@ -83,7 +83,7 @@ partial class GlassWindow : Window {
             var seg=new StackPanel{Orientation=Orientation.Horizontal,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(10,0,4,0)};
             var form=(FrameworkElement)MakeFormSeg(false,false); form.Width=124; seg.Children.Add(form);
             var dens=(FrameworkElement)MakeDensitySeg(false,false); dens.Width=124; dens.Margin=new Thickness(8,0,0,0); seg.Children.Add(dens);
-            var prd=(FrameworkElement)MakePeriodSeg(false,false); prd.Width=SIDE_W; prd.Margin=new Thickness(8,0,0,0); seg.Children.Add(prd);
+            var prd=(FrameworkElement)MakePeriodSeg(false,false); prd.Width=96; prd.Margin=new Thickness(8,0,0,0); seg.Children.Add(prd);
             Grid.SetColumn(seg,4); root.Children.Add(seg);
         }
         // 按钮
@@ -167,7 +167,7 @@ partial class GlassWindow : Window {
         }
         // 表单 / 样式 / 时间 segments
         var segs=new StackPanel{HorizontalAlignment=HorizontalAlignment.Center,Margin=new Thickness(0,8,0,6)};
-        var form=(FrameworkElement)MakeFormSeg(false,true); form.Height=SIDE_W; segs.Children.Add(form);
+        var form=(FrameworkElement)MakeFormSeg(false,true); form.Height=96; segs.Children.Add(form);
         if(det){
             var dens=(FrameworkElement)MakeDensitySeg(false,true); dens.Margin=new Thickness(0,8,0,0); dens.Height=84; segs.Children.Add(dens);
             var prd=(FrameworkElement)MakePeriodSeg(false,true); prd.Margin=new Thickness(0,8,0,0); prd.Height=84; segs.Children.Add(prd);
@@ -433,7 +433,7 @@ partial class GlassWindow : Window {
         if(chart==null||stats==null) return;
         // Before layout has run, the chart's own size or these defaults stand in for the actual
         // size.
-        double nativeH = chart.Height>0?chart.Height:BAR_H_SIMPLE;
+        double nativeH = chart.Height>0?chart.Height:42;
         double nativeW;
         if(chart.Vertical){
             nativeW = chart.Width>0?chart.Width:58;
@@ -441,7 +441,7 @@ partial class GlassWindow : Window {
             // used until then.
             nativeH = chart.ActualHeight>0?chart.ActualHeight:220;
         } else {
-            nativeW = chart.ActualWidth>0?chart.ActualWidth:WIDGET_H;
+            nativeW = chart.ActualWidth>0?chart.ActualWidth:200;
         }
         chart.SpeedK=AnimK();
         chart.SetData(ActiveBuckets(),cfg.density=="detailed",accentColor,lavenderColor,nativeW,nativeH);
