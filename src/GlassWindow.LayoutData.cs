@@ -123,10 +123,9 @@ partial class GlassWindow : Window
         double nl2, nt2;
         if (settingsOpen)
         {
-            double ox2, oy2, pl, pt;
+            double ox2, oy2;
             // Only the position is used here; the origin fractions are discarded.
-            PanelPlacement(new Size(targetSW, targetSH), out pl, out pt, out ox2, out oy2);
-            nl2 = pl; nt2 = pt;
+            PanelPlacement(new Size(targetSW, targetSH), out nl2, out nt2, out ox2, out oy2);
         }
         else
         {

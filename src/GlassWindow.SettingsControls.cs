@@ -238,7 +238,7 @@ internal partial class GlassWindow : Window
             System.Windows.Forms.ColorDialog dlg = new System.Windows.Forms.ColorDialog();
             dlg.AllowFullOpen = true; dlg.FullOpen = true;
             // The dialog uses System.Drawing colors and has no alpha, so only RGB is carried over.
-            dlg.Color = System.Drawing.Color.FromArgb((int)accentColor.R, (int)accentColor.G, (int)accentColor.B);
+            dlg.Color = System.Drawing.Color.FromArgb(accentColor.R, accentColor.G, accentColor.B);
             if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 // Gives uppercase #RRGGBB, e.g. R=124 G=199 B=255 becomes "#7CC7FF", in the same

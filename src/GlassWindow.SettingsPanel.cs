@@ -32,12 +32,11 @@ partial class GlassWindow : Window {
         // floating widget.
         int fi = cfg.form == "bar" ? 1 : cfg.form == "side" ? 2 : cfg.form == "taskbar" ? 3 : 0;
         SegmentedControl formSeg = new SegmentedControl(new[] { T("浮动", "Floating"), T("顶部条", "Top bar"), T("侧边条", "Side bar"), T("任务栏", "Taskbar") }, fi, brushPrimary, brushSecondary, delegate(int i) {
-            string[] keys = formKeys;
             // 切换形态时把当前窗口几何存入旧形态的记忆位，供切回时恢复
             if (permShowing) { if (IsBar()) RememberBarGeom(); cfg.permX = permCenterX; }
             else RememberGeom(IsBar());
             bool wasBar = IsBar();
-            cfg.form = keys[i];
+            cfg.form = formKeys[i];
             if (wasBar) RememberBarGeom();            // BuildSettingsPanel 不经菜单路径
             // A negative permX stays at -1 as the unset marker; only a value already set takes the
             // current permCenterX.
@@ -386,7 +385,6 @@ partial class GlassWindow : Window {
             Grid bot = new Grid(); bot.Margin = new Thickness(0, 2, 0, 0);
             bot.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             bot.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            IconButton("\uE777", 13, T("位置重置", "Reset position"));
             StackPanel botReset = new StackPanel();
             botReset.Orientation = Orientation.Horizontal;
             botReset.Cursor = Cursors.Hand;

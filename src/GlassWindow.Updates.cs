@@ -65,10 +65,9 @@ internal partial class GlassWindow : Window { private static bool LooksLikeZip(s
       // before its SHA-256 is compared, and either failure is reported as an error rather than
       // thrown.
       try{ string tmpDir=Path.Combine(Path.GetTempPath(),"TokenGlass-update"); Directory.CreateDirectory(tmpDir); string safe=tag==null?"latest":tag.Replace("/","_").Replace("\\","_"); zip=Path.Combine(tmpDir,"TokenGlass-"+safe+UPDATE_ASSET_EXT); DownloadTo(dl,zip); if(!LooksLikeZip(zip))err="not a zip"; else if(!SiteUpdateManifest.VerifySha256(zip,expectedSha256))err="SHA-256 mismatch"; }catch(Exception ex){err=ex.Message;}
-      string zipf=zip,errf=err;
       // The flag is cleared on every failure path so the user can try again.
-      Dispatcher.BeginInvoke((Action)(delegate(){ if(errf!=null){ updateInstalling=false; Log("update download err "+errf); SetUpdateStatus(T("下载失败,请稍后再试","Download failed, try again later"),null); return; }
-        try{ BeginInstallUpdate(zipf,tag);}catch(Exception ex){ updateInstalling=false; Log("update install err "+ex.Message); SetUpdateStatus(T("安装失败,请稍后再试","Install failed, try again later"),null);} }));
+      Dispatcher.BeginInvoke((Action)(delegate(){ if(err!=null){ updateInstalling=false; Log("update download err "+err); SetUpdateStatus(T("下载失败,请稍后再试","Download failed, try again later"),null); return; }
+        try{ BeginInstallUpdate(zip,tag);}catch(Exception ex){ updateInstalling=false; Log("update install err "+ex.Message); SetUpdateStatus(T("安装失败,请稍后再试","Install failed, try again later"),null);} }));
    }){IsBackground=true}.Start(); }
 
   /// <summary>
@@ -196,10 +195,9 @@ internal partial class GlassWindow : Window { private static bool LooksLikeZip(s
     updateTipStack.Children.Add(TB(title,12.5,new SolidColorBrush(tipTitle)));
     if(!string.IsNullOrEmpty(sub)){ var s=TB(sub,10.5,new SolidColorBrush(tipMuted)); s.Margin=new Thickness(0,3,0,9); s.TextWrapping=TextWrapping.Wrap; s.MaxWidth=232; updateTipStack.Children.Add(s); }
     var btns=new StackPanel{Orientation=Orientation.Horizontal};
-    // The arguments are copied into locals captured by the click handler.
-    if(!string.IsNullOrEmpty(actionLabel)){ var go=TB(actionLabel,11.5,new SolidColorBrush(accentColor)); go.Cursor=Cursors.Hand; string target=actionTarget; Action tail=afterAction; bool install=selfUpdate;
+    if(!string.IsNullOrEmpty(actionLabel)){ var go=TB(actionLabel,11.5,new SolidColorBrush(accentColor)); go.Cursor=Cursors.Hand;
       // When afterAction is given, it must hide the notice itself.
-      go.MouseLeftButtonUp+=delegate{ if(install)StartSelfUpdate(); else if(!string.IsNullOrEmpty(target))OpenUrl(target); if(tail!=null)tail(); else HideUpdateNotice(); }; btns.Children.Add(go); }
+      go.MouseLeftButtonUp+=delegate{ if(selfUpdate)StartSelfUpdate(); else if(!string.IsNullOrEmpty(actionTarget))OpenUrl(actionTarget); if(afterAction!=null)afterAction(); else HideUpdateNotice(); }; btns.Children.Add(go); }
     // With no action button the single label reads "Got it"; otherwise it reads "Later".
     var later=TB(string.IsNullOrEmpty(laterLabel)?(string.IsNullOrEmpty(actionLabel)?T("知道了","Got it"):T("稍后","Later")):laterLabel,11.5,new SolidColorBrush(tipMuted));
     later.Cursor=Cursors.Hand; if(!string.IsNullOrEmpty(actionLabel))later.Margin=new Thickness(16,0,0,0);

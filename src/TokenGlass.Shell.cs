@@ -372,9 +372,7 @@ internal partial class GlassWindow : Window
     internal string AppSpend() { return IsProviderUsageSource() ? DisplaySpend() : (!(spendLast < 0) ? DisplaySpend() : "—"); }
     internal string AppSpendForModel(double value)
     {
-        {
-            return MoneyText("USD", value);
-        }
+        return MoneyText("USD", value);
     }
     internal string AppCacheHitRate()
     {
@@ -390,20 +388,18 @@ internal partial class GlassWindow : Window
 
     internal System.Windows.UIElement AppSettingsView()
     {
-        {
-            appSettingsMode = true;
-            settingsOpen = true;
-            suppressStagger = true;
-            // The finally block makes sure suppressStagger is reset even if building the panel
-            // throws.
-            try { BuildSettingsPanel(); } finally { suppressStagger = false; }
-            // A WPF element can have only one visual parent, so the panel is detached from the
-            // widget's layers before it is handed to the app window.
-            if (settingsPanel != null && layers.Children.Contains(settingsPanel))
-                layers.Children.Remove(settingsPanel);
-            StyleAppSettingsPanel();
-            return settingsPanel;
-        }
+        appSettingsMode = true;
+        settingsOpen = true;
+        suppressStagger = true;
+        // The finally block makes sure suppressStagger is reset even if building the panel
+        // throws.
+        try { BuildSettingsPanel(); } finally { suppressStagger = false; }
+        // A WPF element can have only one visual parent, so the panel is detached from the
+        // widget's layers before it is handed to the app window.
+        if (settingsPanel != null && layers.Children.Contains(settingsPanel))
+            layers.Children.Remove(settingsPanel);
+        StyleAppSettingsPanel();
+        return settingsPanel;
     }
 
     void StyleAppSettingsPanel()
@@ -698,9 +694,7 @@ internal partial class GlassWindow : Window
 
     string FmtRealSpend()
     {
-        {
-            return MoneyText(lastBalCur, PeriodSpend());
-        }
+        return MoneyText(lastBalCur, PeriodSpend());
     }
 
     static double ToDbl(object o)

@@ -84,7 +84,7 @@ namespace TokenGlass
             var r = new Rectangle(); r.RadiusX = 1.5; r.RadiusY = 1.5;
             r.Fill = BarBrush();
             r.Tag = d;
-            double L, len, thick;
+            double len, thick;
             if (vertical)
             {
                 // 纵向柱：长度 = 份额×W，最小 2px
@@ -155,18 +155,16 @@ namespace TokenGlass
                 // at 255.
                 r.MouseEnter += delegate
                 {
-                    var self = (Rectangle)r;
-                    self.Fill = new SolidColorBrush(Color.FromArgb(0xFF, (byte)Math.Min(255, accent.R + 50),
+                    r.Fill = new SolidColorBrush(Color.FromArgb(0xFF, (byte)Math.Min(255, accent.R + 50),
                         (byte)Math.Min(255, accent.G + 50), (byte)Math.Min(255, accent.B + 50)));
-                    self.Effect = new DropShadowEffect { Color = accent, BlurRadius = 9, ShadowDepth = 0, Opacity = .9 };
-                    if (BarEnter != null) BarEnter(self, (HourBucket)self.Tag);
+                    r.Effect = new DropShadowEffect { Color = accent, BlurRadius = 9, ShadowDepth = 0, Opacity = .9 };
+                    if (BarEnter != null) BarEnter(r, (HourBucket)r.Tag);
                 };
                 r.MouseLeave += delegate
                 {
-                    var self = (Rectangle)r;
                     // A fresh gradient restores the resting look, and the glow is removed.
-                    self.Fill = BarBrush();
-                    self.Effect = null;
+                    r.Fill = BarBrush();
+                    r.Effect = null;
                     if (BarLeave != null) BarLeave();
                 };
             }
@@ -325,17 +323,15 @@ namespace TokenGlass
                 return;
             }
             double ww = ActualWidth > 0 ? ActualWidth : 200;
-            {
-                // Example: width 206 with 3 items gives (206-6)/3 ≈ 66.7, so index 2 slides to X ≈
-                // 133.3.
-                double segW = (ww - pad * 2) / items.Length;
-                if (segW < 10) segW = 10;
-                pill.Width = segW;
-                if (pillTr == null) return;
-                var a = new DoubleAnimation(pillTr.X, index * segW, TimeSpan.FromMilliseconds(200));
-                a.EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.35 };
-                pillTr.BeginAnimation(TranslateTransform.XProperty, a);
-            }
+            // Example: width 206 with 3 items gives (206-6)/3 ≈ 66.7, so index 2 slides to X ≈
+            // 133.3.
+            double segW = (ww - pad * 2) / items.Length;
+            if (segW < 10) segW = 10;
+            pill.Width = segW;
+            if (pillTr == null) return;
+            var a = new DoubleAnimation(pillTr.X, index * segW, TimeSpan.FromMilliseconds(200));
+            a.EasingFunction = new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.35 };
+            pillTr.BeginAnimation(TranslateTransform.XProperty, a);
         }
         protected override void OnRenderSizeChanged(SizeChangedInfo info)
         {
