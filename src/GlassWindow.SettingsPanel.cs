@@ -15,9 +15,6 @@ using System.Windows.Threading;
 using System.Security.Cryptography;
 using TokenGlass;
 
-// =====================================================================
-// 小组件窗口
-// =====================================================================
 partial class GlassWindow : Window {
     /// <summary>
     /// Builds every settings block into a flat list, then either groups them into category cards
@@ -50,7 +47,7 @@ partial class GlassWindow : Window {
             // 延迟首帧，避免和日期分段的悬浮态同时更新触发跨线程 Actions
             panelAnimPending = true;
             RefreshSettingsPanel();
-            // The flag is cleared straight after ReRenderPanel, so only that single render sees
+            // The flag is cleared straight after RefreshSettingsPanel, so only that single render sees
             // it. The queued refresh then runs with animation allowed again.
             panelAnimPending = false; QueuePanelRefresh();
             SaveConfigDebounced();

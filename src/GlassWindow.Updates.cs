@@ -218,7 +218,7 @@ internal partial class GlassWindow : Window { private static bool LooksLikeZip(s
     tr.BeginAnimation(ScaleTransform.ScaleXProperty,new DoubleAnimation(0.92,1,TimeSpan.FromMilliseconds(AnimMs(150))));
     tr.BeginAnimation(ScaleTransform.ScaleYProperty,new DoubleAnimation(0.92,1,TimeSpan.FromMilliseconds(AnimMs(150)))); }
 
-  // ---------------- balance parsing (REAL) ----------------
+  // ---------------- balance parsing ----------------
   private Dictionary<string,object> SubObj(Dictionary<string,object> d,string k){ return (d!=null&&d.ContainsKey(k)&&d[k] is Dictionary<string,object>)?(Dictionary<string,object>)d[k]:null; }
 
   /// <summary>
