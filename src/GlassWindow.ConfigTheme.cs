@@ -242,7 +242,7 @@ internal partial class GlassWindow : Window {
   /// Alpha byte for fraction a scaled by k, clamped and truncated. With a = 0.8 and k = 0.74: 0.592
   /// × 255 = 150.96, which gives 150.
   /// </summary>
-  static byte AA(double a, double k) { double v = a * k * 255.0; if (v < 0) v = 0; if (v > 255) v = 255; return (byte)v; }
+  static byte AlphaByte(double a, double k) { double v = a * k * 255.0; if (v < 0) v = 0; if (v > 255) v = 255; return (byte)v; }
   // Lighter tint of the accent's own hue.
   Color MixUp(Color c) {
     // Each channel is raised and capped at 255. Example: #7CC7FF (124,199,255) becomes
@@ -270,11 +270,11 @@ internal partial class GlassWindow : Window {
     double fa = FilmAlpha();
     Color c0, c1;
     if (light) {
-      c0 = Color.FromArgb(AA(fa, 1.00), 250, 251, 255);
-      c1 = Color.FromArgb(AA(fa, 0.74), 230, 236, 250);
+      c0 = Color.FromArgb(AlphaByte(fa, 1.00), 250, 251, 255);
+      c1 = Color.FromArgb(AlphaByte(fa, 0.74), 230, 236, 250);
     } else {
-      c0 = Color.FromArgb(AA(fa, 1.00), 30, 36, 54);
-      c1 = Color.FromArgb(AA(fa, 0.74), 12, 16, 28);
+      c0 = Color.FromArgb(AlphaByte(fa, 1.00), 30, 36, 54);
+      c1 = Color.FromArgb(AlphaByte(fa, 0.74), 12, 16, 28);
     }
     var bg = new LinearGradientBrush();
     bg.StartPoint = new Point(0, 0);

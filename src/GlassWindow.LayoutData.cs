@@ -107,9 +107,9 @@ partial class GlassWindow : Window
         double targetSW, targetSH;
         if (settingsOpen)
         {
-            Size pp0 = PanelSize();
-            targetSW = pp0.Width;
-            targetSH = pp0.Height;
+            Size ps = PanelSize();
+            targetSW = ps.Width;
+            targetSH = ps.Height;
         }
         else
         {
@@ -120,19 +120,19 @@ partial class GlassWindow : Window
         // from triggering endless corrective animations.
         if (Math.Abs(Width - targetSW) <= 3 && Math.Abs(Height - targetSH) <= 3) return;
 
-        double nl2, nt2;
+        double nl, nt;
         if (settingsOpen)
         {
-            double ox2, oy2;
+            double ox, oy;
             // Only the position is used here; the origin fractions are discarded.
-            PanelPlacement(new Size(targetSW, targetSH), out nl2, out nt2, out ox2, out oy2);
+            PanelPlacement(new Size(targetSW, targetSH), out nl, out nt, out ox, out oy);
         }
         else
         {
-            CanonicalRect(targetSW, targetSH, out nl2, out nt2);
+            CanonicalRect(targetSW, targetSH, out nl, out nt);
         }
         Log("settle fix " + (int)Width + "x" + (int)Height + " -> " + (int)targetSW + "x" + (int)targetSH);
-        AnimateRectTo(nl2, nt2, targetSW, targetSH, AnimMs(240), false);
+        AnimateRectTo(nl, nt, targetSW, targetSH, AnimMs(240), false);
     }
 
     void StopRectAnim()
@@ -342,15 +342,15 @@ partial class GlassWindow : Window
         else if (IsBar() || IsTaskbarWidget())
         {
             double w = CurrentWidth(), h = CurrentHeight();
-            double cnl2, cnt2;
-            CanonicalRect(w, h, out cnl2, out cnt2);
-            nl = cnl2 + w / 2 - sp.Width / 2;
-            nt = cnt2 + h + 12;             // below bar; flip above if near bottom
+            double cnl, cnt;
+            CanonicalRect(w, h, out cnl, out cnt);
+            nl = cnl + w / 2 - sp.Width / 2;
+            nt = cnt + h + 12;             // below bar; flip above if near bottom
             ox = 0.5;
             oy = 0;
             // If the panel would pass 8 DIP above the work-area bottom, it flips above the bar and
             // oy becomes 1.
-            if (nt + sp.Height > wa.Bottom - 8) { nt = cnt2 - sp.Height - 12; oy = 1; }
+            if (nt + sp.Height > wa.Bottom - 8) { nt = cnt - sp.Height - 12; oy = 1; }
         }
         else
         {

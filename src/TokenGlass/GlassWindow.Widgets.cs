@@ -309,8 +309,8 @@ namespace TokenGlass
             {
                 // Before layout, a 200px length and 32px width are assumed. A segment is never
                 // below 10px.
-                double hh2 = ActualHeight > 0 ? ActualHeight : 200;
-                double segH = (hh2 - pad * 2) / items.Length;
+                double length = ActualHeight > 0 ? ActualHeight : 200;
+                double segH = (length - pad * 2) / items.Length;
                 if (segH < 10) segH = 10;
                 pill.Height = segH;
                 pill.Width = (ActualWidth > 0 ? ActualWidth : 32) - pad * 2;
@@ -338,8 +338,8 @@ namespace TokenGlass
             base.OnRenderSizeChanged(info);
             if (vert)
             {
-                double hh2 = ActualHeight > 0 ? ActualHeight : 200;
-                double segH = (hh2 - pad * 2) / items.Length;
+                double length = ActualHeight > 0 ? ActualHeight : 200;
+                double segH = (length - pad * 2) / items.Length;
                 if (segH < 10) segH = 10;
                 pill.Height = segH;
                 pill.Width = (ActualWidth > 0 ? ActualWidth : 32) - pad * 2;
@@ -348,8 +348,8 @@ namespace TokenGlass
             }
             else
             {
-                double ww2 = ActualWidth > 0 ? ActualWidth : 200;
-                double segW = (ww2 - pad * 2) / items.Length;
+                double ww = ActualWidth > 0 ? ActualWidth : 200;
+                double segW = (ww - pad * 2) / items.Length;
                 if (segW < 10) segW = 10;
                 pill.Width = segW;
                 if (pillTr != null) { pillTr.BeginAnimation(TranslateTransform.XProperty, null); pillTr.X = index * segW; }
