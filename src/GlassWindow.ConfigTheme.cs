@@ -2,22 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Windows.Controls.Primitives;
-using Microsoft.Win32;
-using Forms = System.Windows.Forms;
-using Drawing = System.Drawing;
-using Shell = System.Windows.Shell;
 
 internal partial class GlassWindow : Window {
   void LoadConfig() {

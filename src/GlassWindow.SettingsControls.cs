@@ -1,33 +1,13 @@
 using System;
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Shapes;
-using System.Windows.Interop;
-using System.Web.Script.Serialization;
-using Application = System.Windows.Application;
-using MessageBox = System.Windows.MessageBox;
 using Button = System.Windows.Controls.Button;
-using Path = System.IO.Path;
-using UserControl = System.Windows.Controls.UserControl;
 using Window = System.Windows.Window;
 using Brushes = System.Windows.Media.Brushes;
 using Color = System.Windows.Media.Color;
-using ColorConverter = System.Windows.Media.ColorConverter;
 using CornerRadius = System.Windows.CornerRadius;
 using Cursors = System.Windows.Input.Cursors;
-using MouseEventArgs = System.Windows.Input.MouseEventArgs;
-using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using TextBox = System.Windows.Controls.TextBox;
-using Clipboard = System.Windows.Clipboard;
-using Key = System.Windows.Input.Key;
-using KeyEventArgs = System.Windows.Input.KeyEventArgs;
-using Keyboard = System.Windows.Input.Keyboard;
-using ComboBox = System.Windows.Controls.ComboBox;
-using ListView = System.Windows.Controls.ListView;
 
 internal partial class GlassWindow : Window
 {

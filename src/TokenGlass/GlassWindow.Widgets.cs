@@ -1,16 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using Drawing = System.Drawing;
-using Forms = System.Windows.Forms;
 namespace TokenGlass
 {
     // 24h 用量柱状图：支持横向/纵向 + 生长动画
