@@ -73,10 +73,10 @@ internal partial class GlassWindow : Window {
         if (cfg.period == "month")
             return md;
         // Any period other than today or month is labelled with the weekday and the date.
-        return T("周", "") + WeekdayZh(d) + " " + md;
+        return T("周", "") + WeekdayLabel(d) + " " + md;
     }
 
-    private string WeekdayZh(DateTime dt) {
+    private string WeekdayLabel(DateTime dt) {
         // English uses invariant abbreviations, so the label does not follow the OS culture.
         if (cfg.lang == "en") return dt.ToString("ddd", System.Globalization.CultureInfo.InvariantCulture);
         // DayOfWeek runs from Sunday as 0, which matches the character order in the string.
